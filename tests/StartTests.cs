@@ -13,7 +13,7 @@ public class StartTests
     [Fact]
     public void Start_registers_the_preferences_and_patches_storage_closing()
     {
-        new RestockCore().OnInitializeMelon();
+        _ = Play.Mod; // new RestockCore, then OnInitializeMelon
 
         var cat = MelonPreferences.GetCategory("WorkerAutoRestock");
         Assert.NotNull(cat);
