@@ -451,7 +451,8 @@ internal static class Restock
             RestockCore.PayCharge($"Restock: {def.Name}", -o.Price, qty,
                 $"Worker Auto Restock at {prop.PropertyName}");
         }
-        catch (Exception ex) { RestockCore.Log.Warning($"Restock payment: {ex.Message}"); }
+        // An unpaid fill is taken back out of the slot, and nothing is counted as bought.
+        catch (Exception ex) { RestockCore.Log.Warning($"Restock payment: {ex.Message}"); try { slot.ChangeQuantity(-qty, false); } catch { } return; }
         // Unlimited listings keep their stock; limited ones lose what was bought.
         try { if (o.Listing != null && !o.Listing.IsUnlimitedStock) o.Listing.RemoveStock(qty); } catch { }
 

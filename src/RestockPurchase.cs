@@ -38,7 +38,7 @@ internal static partial class Restock
             var inst = item.GetDefaultInstance(amount);
             if (inst == null) return;
             // The slot is filled before paying, so a failed fill charges nothing. A failed payment
-            // below still leaves the items in place.
+            // below takes the items back out.
             slot.SetStoredItem(inst, false);
         }
         catch (Exception ex) { RestockCore.Log.Warning("Couldn't fill a slot with " + item.Name + ": " + ex.Message); return; }
@@ -46,7 +46,7 @@ internal static partial class Restock
         // The unit price is passed as negative with the quantity, so the charge is price times
         // amount.
         try { Money.CreateOnlineTransaction($"Restock: {item.Name}", -offer.Price, amount, "Worker Auto Restock at " + prop.PropertyName); }
-        catch (Exception ex) { RestockCore.Log.Warning("Restock payment: " + ex.Message); }
+        catch (Exception ex) { RestockCore.Log.Warning("Restock payment: " + ex.Message); try { slot.ChangeQuantity(-amount, false); } catch { } return; }
         try { if (offer.Listing != null && !offer.Listing.IsUnlimitedStock) offer.Listing.RemoveStock(amount); } catch { }
 
         // Success lifts the warning cooldown, so the next failure is reported at once. It also
